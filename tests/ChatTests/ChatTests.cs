@@ -91,7 +91,7 @@ namespace ChatTests
         public void JoiningIsAnnouncedToOthers()
         {
             User bob = Join("JoinBob")[0];
-            new User("JoinAnn");
+            users.Add(new User("JoinAnn"));
             Assert.Matches(@"\(JoinAnn\) - \[Online\] \[\d\d .+ \d{4} \| \d\d:\d\d:\d\d\]", bob.Until("(JoinAnn) - [Online] ["));
         }
 
