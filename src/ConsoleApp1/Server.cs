@@ -41,8 +41,8 @@ namespace Server
                     }
                     catch
                     {
-                        string OlineDate = DateTime.Now.ToString("dd MMMM yyyy | HH:mm:ss");
-                        message = String.Format("({0}) [Offline] [{1}]", userName, OlineDate);
+                        string OfflineDate = DateTime.Now.ToString("dd MMMM yyyy | HH:mm:ss");
+                        message = String.Format("({0}) [Offline] [{1}]", userName, OfflineDate);
                         Console.WriteLine(message);
                         Program.BroadcastMessage(message, Id);
                         break;
