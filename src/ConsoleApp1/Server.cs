@@ -78,18 +78,18 @@ namespace Server
                             index = message.IndexOf(' ');
                             if (index != -1)//Если сообщения много
                             {
-                                string Loggs = message.Substring(0, index);
+                                string Login = message.Substring(0, index);
                                 try
                                 {
-                                    if (Program.CheckLogin(Loggs))//Проверка на существование отправителя
+                                    if (Program.CheckLogin(Login))//Проверка на существование отправителя
                                     {
                                         message = message.Substring(index + 1);
                                         if (message != "")
-                                            Program.BroadcastMessageLog($"[{userName}] [ЛС]: {message}", Id, Loggs);
+                                            Program.BroadcastMessageLog($"[{userName}] [ЛС]: {message}", Id, Login);
                                         else Program.BroadcastMessage("[Предупреждение]: Сообщение пусто, используйте: /ls [Никнейм] [Сообщение]", Id, Id);
                                     }
                                     else
-                                        Program.BroadcastMessage($"Пользователь: [{Loggs}] не найден!", Id, Id);
+                                        Program.BroadcastMessage($"Пользователь: [{Login}] не найден!", Id, Id);
                                 }
                                 catch
                                 {
