@@ -38,8 +38,7 @@ namespace Client
                 client.Connect(serverIP, serverPort); //подключение клиента
                 stream = client.GetStream(); // получаем поток
 
-                string messageUsername = username;
-                byte[] buffer = Encoding.Unicode.GetBytes(messageUsername);
+                byte[] buffer = Encoding.Unicode.GetBytes(username);
                 stream.Write(buffer, 0, buffer.Length);
 
                 // запускаем новый поток для получения данных
